@@ -1,0 +1,22 @@
+using System.Data.SqlClient;
+using Microsoft.SqlServer.Server;
+using BrazilTimestampReconstruction;
+
+namespace BrazilTimestampReconstructionDB
+{
+    public partial class StoredProcedures
+    {
+        [Microsoft.SqlServer.Server.SqlProcedure]
+        public static void spBuildBrazilClockFit()
+        {
+            // The context connection runs inside the calling session and transaction, so it
+            // requires no credentials and only works while executing within SQL Server.
+            string connectionString = "Context Connection=True";
+            BrazilTimestampReconstruction.TimestampReconstruction TimestampReconstruction = new BrazilTimestampReconstruction.TimestampReconstruction(connectionString);
+            // Anchors must be read before fitting, and fitting must finish before inserting.
+            TimestampReconstruction.ReadAnchorInformation();
+            TimestampReconstruction.BuildTimeFits();
+            TimestampReconstruction.InsertIntoDatabase();
+        }
+    }
+}
