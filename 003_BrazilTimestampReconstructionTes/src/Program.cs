@@ -180,6 +180,9 @@ namespace BrazilTimestampReconstructionTest
         static void Main(string[] args)
         {
             string connStr = "Data Source=dbserver.example;Initial Catalog=EcuadorStage;Integrated Security=True;Connect Timeout=240";
+            // The first argument, when given, is the connection string.
+            if (args.Length > 0)
+                connStr = args[0];
             Program p = new Program();
             // Main runs only a single reconstruction. The outage and error sweeps run only when
             // called from here.
