@@ -51,9 +51,6 @@ namespace BrazilTimestampReconstruction
 
         // Skew constants
         public const double MAX_GLOBAL_SKEW = 200.0; // parts per million
-        /// <summary>
-        /// Compared with the raw alpha, not with a ppm value.
-        /// </summary>
-        public const double MAX_LOCAL_SKEW = 100.0;
+        public const double MAX_LOCAL_SKEW = 100.0; // parts per million
     }
 }

@@ -83,8 +83,8 @@ namespace BrazilTimestampReconstruction
             double t, sxoss, sx = 0.0, sy = 0.0, st2 = 0.0, ss, sigdat;
 
             numPoints = (short)ndata;
-            // Set to n-1, although a line fit uses two parameters.
-            dof = (short)(numPoints - 1);
+            // A line fit uses two parameters.
+            dof = (short)(numPoints - 2);
         
             b = 0.0;
             if (mwt != 0)

@@ -51,9 +51,7 @@ namespace BrazilTimestampReconstruction
                 else
                 {
                     double skew = (1 - localFit.Alpha) * 1.0e6; // parts per million
-                    // Tests the raw alpha, not the ppm skew computed above, against
-                    // MAX_LOCAL_SKEW.
-                    if (Math.Abs(localFit.Alpha) >= Constants.MAX_LOCAL_SKEW)
+                    if (Math.Abs(skew) >= Constants.MAX_LOCAL_SKEW)
                         localFit = null;
                 }
             }
@@ -92,7 +90,7 @@ namespace BrazilTimestampReconstruction
                 beta = globalFit.Alpha * localFit.Beta + globalFit.Beta;
             }
 
-            if (Double.IsNaN(alpha) || Double.IsNaN(alpha))
+            if (Double.IsNaN(alpha) || Double.IsNaN(beta))
                 return null;
 
             LlseFit tempGlobalFit = new LlseFit(alpha, beta);

@@ -19,6 +19,7 @@ namespace BrazilTimestampReconstruction.Tests
             Assert.Equal(3.0, fit.Beta, 12);
             Assert.Equal(0.0, fit.ChiSquare, 12);
             Assert.Equal(5, fit.NumPoints);
+            Assert.Equal(3, fit.DegreesOfFreedom);
             Assert.Equal(1.0, fit.GoodnessOfFitProbability);
         }
 

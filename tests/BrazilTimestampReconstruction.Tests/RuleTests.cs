@@ -42,6 +42,18 @@ namespace BrazilTimestampReconstruction.Tests
             Assert.Equal(kept, link.LocalFit != null);
         }
 
+        [Theory]
+        [InlineData(50.0, true)]
+        [InlineData(-50.0, true)]
+        [InlineData(1000.0, false)]
+        [InlineData(-150.0, false)]
+        public void LinkSkewBetweenSegmentsIsBoundedBy100Ppm(double ppm, bool kept)
+        {
+            RelativeFit link = Link(6, x => x * (1 - ppm * 1.0e-6) + 777);
+            link.ComputeRelativeFit(2, false);
+            Assert.Equal(kept, link.LocalFit != null);
+        }
+
         static LlseFit Fit(double alpha, double beta, short points, double chi2)
         {
             return new LlseFit(alpha, beta) { NumPoints = points, ChiSquare = chi2 };
@@ -68,12 +80,14 @@ namespace BrazilTimestampReconstruction.Tests
         }
 
         [Fact]
-        public void GlobalFitNeedsBothFitsWithEnoughPoints()
+        public void GlobalFitNeedsTwoUsableFits()
         {
             RelativeFit relative = new RelativeFit();
             Assert.Null(relative.ComputeGlobalFit(Fit(2, 3, 3, 0), Fit(4, 5, 30, 0), true, 4));
             Assert.Null(relative.ComputeGlobalFit(Fit(2, 3, 10, 0), Fit(4, 5, 3, 0), false, 4));
             Assert.Null(relative.ComputeGlobalFit(null, Fit(4, 5, 30, 0), false, 4));
+            // An undefined offset gives no fit.
+            Assert.Null(relative.ComputeGlobalFit(Fit(2, Double.NaN, 10, 0), Fit(4, 5, 30, 0), true, 4));
         }
     }
 
