@@ -329,10 +329,13 @@ namespace BrazilTimestampReconstruction
                 // Clear old fits (timestamps)
                 SqlCommand cmd = new SqlCommand(Constants.DEL_REL_FITS, conn);
                 cmd.ExecuteNonQuery();
-                conn.Close();
             }
             catch (SqlException)
             {
+            }
+            finally
+            {
+                conn.Close();
             }
         }
 
