@@ -69,15 +69,8 @@ namespace BrazilTimestampReconstruction.Tests
         }
     }
 
-    public class ReconstructionJobTests : IClassFixture<SampleDatabase>
+    public class ReconstructionJobTests(SampleDatabase db) : IClassFixture<SampleDatabase>
     {
-        readonly SampleDatabase db;
-
-        public ReconstructionJobTests(SampleDatabase db)
-        {
-            this.db = db;
-        }
-
         [Fact]
         public void ReconstructionFitsEachSegmentAndStoresTheLinks()
         {
@@ -133,15 +126,8 @@ namespace BrazilTimestampReconstruction.Tests
         }
     }
 
-    public class ProgramJobTests : IClassFixture<SampleDatabase>
+    public class ProgramJobTests(SampleDatabase db) : IClassFixture<SampleDatabase>
     {
-        readonly SampleDatabase db;
-
-        public ProgramJobTests(SampleDatabase db)
-        {
-            this.db = db;
-        }
-
         [Fact]
         public void MainPrintsTheAccuracyRow()
         {
@@ -156,15 +142,8 @@ namespace BrazilTimestampReconstruction.Tests
         }
     }
 
-    public class OutageJobTests : IClassFixture<SampleDatabase>
+    public class OutageJobTests(SampleDatabase db) : IClassFixture<SampleDatabase>
     {
-        readonly SampleDatabase db;
-
-        public OutageJobTests(SampleDatabase db)
-        {
-            this.db = db;
-        }
-
         List<string> Anchors()
         {
             return db.Query("SELECT * FROM Anchors").Select(r => string.Join(",", r)).OrderBy(r => r).ToList();
