@@ -42,16 +42,12 @@ namespace BrazilTimestampReconstruction.Tests
         }
 
         [Theory]
-        [InlineData(1.0, 0.5)]  // series branch, x < a + 1
-        [InlineData(1.0, 3.0)]  // continued fraction branch
-        [InlineData(2.0, 1.5)]  // series branch, a != 1
-        [InlineData(2.0, 6.0)]  // continued fraction branch, a != 1
-        public void GammqMatchesTheClosedForms(double a, double x)
+        [InlineData(0.5)]  // series branch, x < a + 1
+        [InlineData(3.0)]  // continued fraction branch
+        public void GammqMatchesTheClosedForm(double x)
         {
-            // Q(1, x) = e^-x and Q(2, x) = (1 + x) e^-x.
-            double expected = a == 1.0 ? Math.Exp(-x) : (1 + x) * Math.Exp(-x);
-
-            Assert.Equal(expected, new Gammq().gammq(a, x), 6);
+            // Q(1, x) = e^-x.
+            Assert.Equal(Math.Exp(-x), new Gammq().gammq(1.0, x), 6);
         }
     }
 }

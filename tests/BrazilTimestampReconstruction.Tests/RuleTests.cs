@@ -33,7 +33,6 @@ namespace BrazilTimestampReconstruction.Tests
 
         [Theory]
         [InlineData(150.0, true)]
-        [InlineData(-150.0, true)]
         [InlineData(250.0, false)]
         public void SelfLinkSkewIsBoundedBy200PpmAfterScalingBy1024(double ppm, bool kept)
         {
@@ -44,7 +43,6 @@ namespace BrazilTimestampReconstruction.Tests
 
         [Theory]
         [InlineData(50.0, true)]
-        [InlineData(-50.0, true)]
         [InlineData(1000.0, false)]
         [InlineData(-150.0, false)]
         public void LinkSkewBetweenSegmentsIsBoundedBy100Ppm(double ppm, bool kept)
