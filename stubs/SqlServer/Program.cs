@@ -1,4 +1,4 @@
-// Stand-in for SQL Server: starts the TDS server over SQLite that SqlServerStandIn.cs holds.
+// Stand-in for SQL Server: starts the TDS server over SQLite that SqlServer.cs holds.
 using System;
 using System.Collections.Generic;
 using System.Threading;
