@@ -56,6 +56,7 @@ namespace BrazilTimestampReconstruction
             }
             catch (SqlException)
             {
+                throw;
             }
             finally
             {
@@ -83,6 +84,7 @@ namespace BrazilTimestampReconstruction
             }
             catch (SqlException)
             {
+                throw;
             }
             finally
             {
@@ -114,6 +116,7 @@ namespace BrazilTimestampReconstruction
             }
             catch (SqlException)
             {
+                throw;
             }
             finally
             {

@@ -317,6 +317,11 @@ namespace BrazilTimestampReconstruction
             }
             catch (SqlException)
             {
+                throw;
+            }
+            finally
+            {
+                conn.Close();
             }
         }
 
@@ -332,6 +337,7 @@ namespace BrazilTimestampReconstruction
             }
             catch (SqlException)
             {
+                throw;
             }
             finally
             {
@@ -375,6 +381,7 @@ namespace BrazilTimestampReconstruction
             }
             catch (SqlException)
             {
+                throw;
             }
             finally
             {

@@ -112,16 +112,31 @@ namespace BrazilTimestampReconstruction.Tests
         }
 
         [Fact]
-        public void ReconstructionWithoutSchemaEndsWithoutThrowing()
+        public void EachAnchorQueryReportsItsDatabaseError()
         {
             using (SampleDatabase empty = new SampleDatabase(new string[0]))
             {
-                TimestampReconstruction reconstruction = new TimestampReconstruction(empty.ConnectionString);
-                reconstruction.ReadAnchorInformation();
-                reconstruction.BuildTimeFits();
-                reconstruction.InsertIntoDatabase();
+                AnchorReader reader = new AnchorReader(new SqlConnection(empty.ConnectionString),
+                    new Dictionary<String, ClockFit>(), new Queue<String>());
+                Assert.Throws<SqlException>(() => reader.ReadAllSegments());
+                Assert.Throws<SqlException>(() => reader.ReadRelativeAnchors());
+                Assert.Throws<SqlException>(() => reader.InitializeGPSNodes());
+            }
+        }
 
-                Assert.Throws<SqlException>(() => empty.Query("SELECT * FROM ClockFit"));
+        [Fact]
+        public void StoringWithoutTheFitTablesReportsTheDatabaseErrors()
+        {
+            using (SampleDatabase noFits = new SampleDatabase())
+            {
+                noFits.Query("DROP TABLE LocalFit");
+                noFits.Query("DROP TABLE ClockFit");
+                TimestampReconstruction reconstruction = new TimestampReconstruction(noFits.ConnectionString);
+                reconstruction.ReadAnchorInformation();
+
+                Assert.Throws<SqlException>(() => reconstruction.BuildTimeFits());
+                // The failed delete closed its connection, so the insert reaches the database too.
+                Assert.Throws<SqlException>(() => reconstruction.InsertIntoDatabase());
             }
         }
     }
