@@ -21,7 +21,7 @@ namespace BrazilTimestampReconstructionTest
             {
                 string cmdStr = "EXEC dbo.spTimestampAccuracy";
 
-                SqlConnection conn = new SqlConnection(connStr);
+                using SqlConnection conn = new SqlConnection(connStr);
                 conn.Open();
 
                 SqlCommand cmd = new SqlCommand(cmdStr, conn);
@@ -56,7 +56,7 @@ namespace BrazilTimestampReconstructionTest
             {
                 string cmdStr = "EXEC dbo.spBasestationDown @down";
 
-                SqlConnection conn = new SqlConnection(connStr);
+                using SqlConnection conn = new SqlConnection(connStr);
                 conn.Open();
 
                 SqlCommand cmd = new SqlCommand(cmdStr, conn);
@@ -82,7 +82,7 @@ namespace BrazilTimestampReconstructionTest
             {
                 string cmdStr = "EXEC dbo.spInjectErrors @down";
 
-                SqlConnection conn = new SqlConnection(connStr);
+                using SqlConnection conn = new SqlConnection(connStr);
                 conn.Open();
 
                 SqlCommand cmd = new SqlCommand(cmdStr, conn);
@@ -107,7 +107,7 @@ namespace BrazilTimestampReconstructionTest
             {
                 string cmdStr = "EXEC dbo.spBasestationRestore";
 
-                SqlConnection conn = new SqlConnection(connStr);
+                using SqlConnection conn = new SqlConnection(connStr);
                 conn.Open();
 
                 SqlCommand cmd = new SqlCommand(cmdStr, conn);
@@ -117,6 +117,9 @@ namespace BrazilTimestampReconstructionTest
             catch (Exception e)
             {
                 System.Console.Out.WriteLine(e.ToString());
+                // The next outage or error run would overwrite the backup that still holds the
+                // untouched anchors, so the sweep stops here.
+                throw;
             }
         }
 
