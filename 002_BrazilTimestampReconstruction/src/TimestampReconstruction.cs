@@ -220,7 +220,7 @@ namespace BrazilTimestampReconstruction
 
             // Any key containing "-1" counts as a GPS segment; this is a substring test, so a key
             // like "12_-10" matches as well.
-            if (childKey.Contains("-1")) // No fits for GPS nodes
+            if (childKey.Contains(Constants.GPS_NODE)) // No fits for GPS nodes
                 return true;
 
             return false;
