@@ -12,11 +12,11 @@ namespace BrazilTimestampReconstructionDB
             // The context connection runs inside the calling session and transaction, so it
             // requires no credentials and only works while executing within SQL Server.
             string connectionString = "Context Connection=True";
-            BrazilTimestampReconstruction.TimestampReconstruction TimestampReconstruction = new BrazilTimestampReconstruction.TimestampReconstruction(connectionString);
+            TimestampReconstruction reconstruction = new TimestampReconstruction(connectionString);
             // Anchors must be read before fitting, and fitting must finish before inserting.
-            TimestampReconstruction.ReadAnchorInformation();
-            TimestampReconstruction.BuildTimeFits();
-            TimestampReconstruction.InsertIntoDatabase();
+            reconstruction.ReadAnchorInformation();
+            reconstruction.BuildTimeFits();
+            reconstruction.InsertIntoDatabase();
         }
     }
 }
