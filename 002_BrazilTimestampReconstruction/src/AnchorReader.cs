@@ -14,15 +14,15 @@ namespace BrazilTimestampReconstruction
         // Database connection
         private SqlConnection conn;
 
-        // Queue containing fit
-        private Queue<String> segment;
+        // Queue of segments whose fits are spread to their neighbours
+        private Queue<String> segmentQueue;
         private Dictionary<String, ClockFit> fit;
 
-        public AnchorReader(SqlConnection conn, Dictionary<String, ClockFit> fit, Queue<String> segment)
+        public AnchorReader(SqlConnection conn, Dictionary<String, ClockFit> fit, Queue<String> segmentQueue)
         {
             this.conn = conn;
             this.fit = fit;
-            this.segment = segment;
+            this.segmentQueue = segmentQueue;
         }
 
         public void ReadAnchorInformation()
@@ -111,7 +111,7 @@ namespace BrazilTimestampReconstruction
                 {
                     // Queue the segment with id box_seg
                     String key = GenerateNodeSegmentKey(reader.GetInt16(0), reader.GetInt16(1));
-                    segment.Enqueue(key);
+                    segmentQueue.Enqueue(key);
                 }
             }
             catch (SqlException)

@@ -20,7 +20,7 @@ namespace BrazilTimestampReconstruction
         /// Work queue of segments whose global fit changed; it is seeded with the self-anchored
         /// segments.
         /// </summary>
-        private Queue<String> segment;
+        private Queue<String> segmentQueue;
 
         private SqlConnection conn;
 
@@ -28,14 +28,14 @@ namespace BrazilTimestampReconstruction
         public TimestampReconstruction(String connString)
         {
             brazilFit = new Dictionary<string, ClockFit>();
-            segment = new Queue<string>();
+            segmentQueue = new Queue<string>();
 
             conn = new SqlConnection(connString);
         }
 
         public void ReadAnchorInformation()
         {
-            AnchorReader reader = new AnchorReader(conn, brazilFit, segment);
+            AnchorReader reader = new AnchorReader(conn, brazilFit, segmentQueue);
             reader.ReadAnchorInformation();
         }
 
@@ -100,9 +100,9 @@ namespace BrazilTimestampReconstruction
         public void BuildInitialGlobalFits()
         {
             // for all nodes u
-            while (segment.Count != 0)
+            while (segmentQueue.Count != 0)
             {
-                String parSegment = segment.Dequeue();
+                String parSegment = segmentQueue.Dequeue();
                 ClockFit curSegment = brazilFit[parSegment];
                 // May be null; ComputeGlobalFit then returns null and every neighbour is skipped.
                 LlseFit parGlobalFit = curSegment.GlobalFit;
@@ -136,7 +136,7 @@ namespace BrazilTimestampReconstruction
                     if (BetterFit(key, parSegment, childGlobalFit) == true)
                     {
                         UpdateFit(key, parSegment, childGlobalFit);
-                        segment.Enqueue(key);
+                        segmentQueue.Enqueue(key);
                     }
                 }
             }
