@@ -149,14 +149,14 @@ namespace BrazilTimestampReconstruction
         public void BuildSmallSegmentGlobalFits()
         {
             Dictionary<String, bool> unfitSegments = new Dictionary<string, bool>();
-            List<String> fitSegments = new List<string>();
+            List<String> segmentsToFit = new List<string>();
             // For all segments with no fits
             foreach (String curKey in brazilFit.Keys)
             {
                 if (brazilFit[curKey].GlobalFit == null)
                 {
                     // Keeps a list so the dictionary can change while the list is walked.
-                    fitSegments.Add(curKey);
+                    segmentsToFit.Add(curKey);
                     unfitSegments.Add(curKey, true);
                 }
             }
@@ -164,7 +164,7 @@ namespace BrazilTimestampReconstruction
             for (int minPoints = 3; minPoints >= 2; minPoints--)
             {
                 // For all unfit segments
-                foreach (String curKey in fitSegments)
+                foreach (String curKey in segmentsToFit)
                 {
                     // Go over only segments recently added
                     if (unfitSegments[curKey] == false)
