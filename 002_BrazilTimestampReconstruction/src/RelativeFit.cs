@@ -100,8 +100,8 @@ namespace BrazilTimestampReconstruction
             short numPoints = (short)(globalFit.NumPoints + localFit.NumPoints);
             double chi1 = globalFit.ChiSquare;
             double chi2 = localFit.ChiSquare;
-            double frac1 = (double)globalFit.NumPoints / (double)numPoints;
-            double frac2 = (double)localFit.NumPoints / (double)numPoints;
+            double frac1 = (double)globalFit.NumPoints / numPoints;
+            double frac2 = (double)localFit.NumPoints / numPoints;
 
             // Chi-square weighted by point share. Example: 10 points at 2.0 and 30 at 4.0 give
             // 0.25*2 + 0.75*4 = 3.5.
