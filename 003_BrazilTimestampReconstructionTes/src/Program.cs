@@ -111,7 +111,7 @@ namespace BrazilTimestampReconstructionTest
                 conn.Open();
 
                 SqlCommand cmd = new SqlCommand(cmdStr, conn);
-                SqlDataReader dr = cmd.ExecuteReader();
+                cmd.ExecuteReader();
                 conn.Close();
             }
             catch (Exception e)
